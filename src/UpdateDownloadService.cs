@@ -67,7 +67,7 @@ public sealed class UpdateDownloadService : IUpdateDownloadService
                 }
                 using var response = await _httpClient.SendAsync(request, cancellationToken);
                 response.EnsureSuccessStatusCode();
-                await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+                using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
                 using var document = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
                 return ParseUpdatePackage(document.RootElement);
             }
@@ -113,10 +113,10 @@ public sealed class UpdateDownloadService : IUpdateDownloadService
         // Falls back to the declared size when the server sends no Content-Length; with both at 0
         // no progress is reported.
         var totalBytes = response.Content.Headers.ContentLength ?? package.SizeBytes;
-        await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
         try
         {
-            await using (var output = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var output = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 var buffer = new byte[128 * 1024];
                 long received = 0;

@@ -223,7 +223,7 @@ public sealed class UpdaterEngine
         var releaseRoot = await PrepareReleaseRootAsync();
         var manifestPath = FindManifestPath(releaseRoot);
         if (manifestPath == null) throw new InvalidOperationException("更新包缺少 manifest。");
-        await using var stream = File.OpenRead(manifestPath);
+        using var stream = File.OpenRead(manifestPath);
         _manifest = await JsonSerializer.DeserializeAsync<UpdateManifest>(stream, JsonDefaults.Options);
         if (_manifest == null) throw new InvalidOperationException("更新包 manifest 无法解析。");
         if (!string.Equals(_manifest.Product, "NeoMate", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Invalid product in update manifest.");
