@@ -36,7 +36,7 @@ def packages(folder):
         if name.endswith(".zip") and os.path.isfile(path):
             version = read_manifest_version(path)
             if version:
-                found.append((name, path, version))
+                found.append((name[:-len(".zip")], name, path, version))
     return found
 
 
@@ -73,21 +73,21 @@ class Handler(BaseHTTPRequestHandler):
         installed = set(body.get("installed_package_ids") or [])
         all_packages = packages(self.folder)
         candidates = [p for p in all_packages
-                      if version_key(p[2]) > current and p[0][:-len(".zip")] not in installed]
+                      if version_key(p[3]) > current and p[0] not in installed]
         if not candidates:
             self.send_json(200, {"update_available": False})
             return
-        name, path, version = max(candidates, key=lambda p: version_key(p[2]))
+        package_id, name, path, version = max(candidates, key=lambda p: version_key(p[3]))
         with open(path, "rb") as package:
             sha256 = hashlib.sha256(package.read()).hexdigest()
         self.send_json(200, {"update_available": True, "package": {
-            "package_id": name[:-len(".zip")],
+            "package_id": package_id,
             "file_name": name,
             "download_url": f"http://{self.headers.get('Host')}/downloads/{name}",
             "size_bytes": os.path.getsize(path),
             "sha256": sha256,
             "version": version,
-            "supersedes": [p[0][:-len(".zip")] for p in all_packages if version_key(p[2]) < version_key(version)],
+            "supersedes": [p[0] for p in all_packages if version_key(p[3]) < version_key(version)],
         }})
 
     def do_GET(self):
