@@ -71,7 +71,7 @@ public sealed class UpdateDownloadService : IUpdateDownloadService
                 using var document = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
                 return ParseUpdatePackage(document.RootElement);
             }
-            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested && exception is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
             {
                 lastError = exception;
                 _logger.Error($"Update check failed endpoint={endpoint} error={exception.Message}");

@@ -77,7 +77,7 @@ public sealed class UpdateEventReporter
                 }
                 _logger.Error($"Update event report failed endpoint={endpoint} status={(int)response.StatusCode}");
             }
-            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException)
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested && exception is HttpRequestException or TaskCanceledException or JsonException)
             {
                 _logger.Error($"Update event report failed endpoint={endpoint} error={exception.Message}");
             }

@@ -67,6 +67,28 @@ public class UpdateServiceTests
     }
 
     [Fact]
+    public async Task CancelledCheckAndEventStopAtFirstServerAsCancelled()
+    {
+        using var files = new TestFiles();
+        files.Write("root/resources/neomate/.env", $"UPDATE_SERVERS=http://a.test,http://b.test\nLICENSE_CREDENTIAL={Credential}\n");
+        using var cancellation = new CancellationTokenSource();
+        var handler = new FakeHttpHandler((_, _) =>
+        {
+            cancellation.Cancel();
+            throw new TaskCanceledException();
+        });
+        var request = new InstallRequest { Mode = "update", InstallRoot = files.Root, PackageId = "pkg-110" };
+        var logger = new UpdaterLogger(Path.Combine(files.Dir, "installer.log"));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new UpdateDownloadService(request, logger, new HttpClient(handler)).FindLatestUpdatePackageAsync(new[] { "http://a.test", "http://b.test" }, cancellation.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new UpdateEventReporter(request, logger, new HttpClient(handler)).ReportAsync("install_started", "started", cancellationToken: cancellation.Token));
+
+        Assert.Equal(2, handler.Requests.Count);
+    }
+
+    [Fact]
     public async Task DownloadWithWrongHashIsRefusedAndTempFileRemoved()
     {
         using var files = new TestFiles();
