@@ -344,9 +344,10 @@ public sealed class UpdaterEngine
         if (Directory.Exists(extracted)) Directory.Delete(extracted, recursive: true);
         Directory.CreateDirectory(extracted);
         _archiveExtractor.Extract(_request.PackagePath, extracted);
-        // When the archive has a top-level folder, the first one found becomes the release root.
+        // When the archive holds only one top-level folder, that folder becomes the release root.
         // Otherwise the extraction folder itself is used.
-        _releaseRoot = Directory.GetDirectories(extracted).FirstOrDefault() ?? extracted;
+        var topFolders = Directory.GetDirectories(extracted);
+        _releaseRoot = topFolders.Length == 1 && Directory.GetFiles(extracted).Length == 0 ? topFolders[0] : extracted;
         return Task.FromResult(_releaseRoot);
     }
 
@@ -378,9 +379,9 @@ public sealed class UpdaterEngine
         var preserve = EffectivePreserve(manifest);
         foreach (var item in manifest.Delete ?? Array.Empty<string>())
         {
-            // Blank entries and preserved paths are skipped, so a manifest cannot delete user
-            // data.
-            if (string.IsNullOrWhiteSpace(item) || IsPreservedPath(item, preserve)) continue;
+            // Blank entries, preserved paths and folders holding a preserved path are skipped, so a
+            // manifest cannot delete user data.
+            if (string.IsNullOrWhiteSpace(item) || IsPreservedPath(item, preserve) || preserve.Any(path => IsPreservedPath(path, new[] { item }))) continue;
             var target = Path.GetFullPath(Path.Combine(_request.InstallRoot, item.Replace('/', Path.DirectorySeparatorChar)));
             // Entries that resolve outside the install root, such as "../x", are ignored instead
             // of failing the update.
@@ -410,10 +411,10 @@ public sealed class UpdaterEngine
     }
 
     /// <summary>
-    /// For example, "\resources\neomate\data " becomes "resources/neomate/data", so both separator
-    /// styles compare equal.
+    /// For example, "\resources\neomate\data\ " becomes "resources/neomate/data", so both separator
+    /// styles, with or without a trailing separator, compare equal.
     /// </summary>
-    private static string NormalizeRelativePath(string path) => path.Replace('\\', '/').TrimStart('/').Trim();
+    private static string NormalizeRelativePath(string path) => path.Replace('\\', '/').Trim().Trim('/');
 
     private static bool IsUnderInstallRoot(string path, string installRoot)
     {

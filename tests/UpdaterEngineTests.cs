@@ -15,9 +15,10 @@ public class UpdaterEngineTests
         files.Write("root/app.txt", "v1");
         files.Write("root/old/gone.txt", "old");
         files.Write("root/resources/neomate/data/user.db", "user");
+        files.Write("root/resources/neomate/runtime/models/m.bin", "model");
         files.Write("outside.txt", "outside");
         var package = files.Package(
-            TestFiles.Manifest(delete: "\"old/gone.txt\",\"resources/neomate/data/user.db\",\"../outside.txt\""),
+            TestFiles.Manifest(delete: "\"old/gone.txt\",\"resources/neomate/data/user.db\",\"../outside.txt\",\"resources/neomate/runtime/\""),
             ("app.txt", "v2"), ("bin/new.dll", "new"), ("resources/neomate/data/user.db", "replaced"));
         var request = new InstallRequest
         {
@@ -39,8 +40,28 @@ public class UpdaterEngineTests
         Assert.False(File.Exists(Path.Combine(files.Root, "old", "gone.txt")));
         Assert.Equal("user", File.ReadAllText(Path.Combine(files.NeomateDir, "data", "user.db")));
         Assert.True(File.Exists(Path.Combine(files.Dir, "outside.txt")));
+        Assert.Equal("model", File.ReadAllText(Path.Combine(files.NeomateDir, "runtime", "models", "m.bin")));
         Assert.Equal(new[] { "pkg-100", "pkg-110" }, RepairRequestFactory.ReadInstalledPackageIds(files.NeomateDir));
         Assert.Equal(100, progress.Last());
+    }
+
+    [Fact]
+    public async Task PackageWithSeveralEntriesAtArchiveTopIsItsOwnReleaseRoot()
+    {
+        using var files = new TestFiles();
+        files.Write("flat/release-manifest.json", TestFiles.Manifest());
+        files.Write("flat/app.txt", "v2");
+        files.Write("flat/bin/new.dll", "new");
+        files.Write("flat/resources/neomate/app.js", "js");
+        var package = Path.Combine(files.Dir, "flat.zip");
+        ZipFile.CreateFromDirectory(Path.Combine(files.Dir, "flat"), package);
+        var request = new InstallRequest { Mode = "update", InstallRoot = files.Root, UpdatesDir = files.UpdatesDir, PackagePath = package };
+
+        await new UpdaterEngine(request, new UpdaterLogger(Path.Combine(files.UpdatesDir, "installer.log"))).ApplyAsync((_, _) => { });
+
+        Assert.Equal("v2", File.ReadAllText(Path.Combine(files.Root, "app.txt")));
+        Assert.Equal("new", File.ReadAllText(Path.Combine(files.Root, "bin", "new.dll")));
+        Assert.Equal("js", File.ReadAllText(Path.Combine(files.NeomateDir, "app.js")));
     }
 
     [Fact]
