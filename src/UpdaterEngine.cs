@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-
 namespace NeoMate.Updater;
 
 public interface IProcessTerminator

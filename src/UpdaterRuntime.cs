@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace NeoMate.Updater;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using NeoMate.Updater;
 
 namespace NeoMate.Updater.Tests;
 

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
-using NeoMate.Updater;
 
 namespace NeoMate.Updater.Tests;
 
