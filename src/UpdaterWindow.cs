@@ -362,8 +362,8 @@ public sealed class SlimProgressBar : Control
         // control's pixels.
         var bounds = new Rectangle(0, 0, Width - 1, Height - 1);
         // The corner diameter equals the bar height, which gives fully rounded pill-shaped ends.
-        var radius = bounds.Height;
-        using var trackPath = RoundedRect(bounds, radius);
+        var cornerDiameter = bounds.Height;
+        using var trackPath = RoundedRect(bounds, cornerDiameter);
         e.Graphics.FillPath(trackBrush, trackPath);
 
         if (Value <= 0)
@@ -373,17 +373,17 @@ public sealed class SlimProgressBar : Control
 
         // Fill width is at least one bar height, so even small values draw a full rounded cap. For
         // example, on a 501-wide, 7-high bounds, 1% rounds to 5 and is raised to 7, while 50%
-        // gives 251.
+        // gives 250 (Math.Round rounds 250.5 to even).
         var fillWidth = Math.Min(bounds.Width, Math.Max(bounds.Height, (int)Math.Round(bounds.Width * (Value / 100.0))));
-        using var fillPath = RoundedRect(new Rectangle(bounds.Left, bounds.Top, fillWidth, bounds.Height), radius);
+        using var fillPath = RoundedRect(new Rectangle(bounds.Left, bounds.Top, fillWidth, bounds.Height), cornerDiameter);
         e.Graphics.FillPath(fillBrush, fillPath);
     }
 
-    private static GraphicsPath RoundedRect(Rectangle bounds, int radius)
+    private static GraphicsPath RoundedRect(Rectangle bounds, int cornerDiameter)
     {
         var path = new GraphicsPath();
         // The diameter is at least 1, so a zero-height control still produces valid arcs.
-        var diameter = Math.Max(1, radius);
+        var diameter = Math.Max(1, cornerDiameter);
         // The four arcs run clockwise from the top-left corner, and CloseFigure joins them with
         // straight edges.
         path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
