@@ -52,7 +52,7 @@ public static class UpdaterBootstrap
         if (sourceDir == null) throw new InvalidOperationException("更新程序目录无效。");
         var runDir = Path.Combine(updatesDir, "installer", $"run-{Environment.ProcessId}-{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}");
         Directory.CreateDirectory(runDir);
-        CopyUpdaterRuntimeFiles(sourceDir!, runDir);
+        CopyUpdaterRuntimeFiles(sourceDir, runDir);
         return Path.Combine(runDir, Path.GetFileName(updaterExePath));
     }
 
@@ -65,7 +65,7 @@ public static class UpdaterBootstrap
         Process.Start(new ProcessStartInfo
         {
             FileName = updaterExePath,
-            Arguments = "--request " + QuoteArg(requestPath) + " --relocated",
+            Arguments = "--request " + QuoteArg(requestPath) + " " + RelocatedFlag,
             WorkingDirectory = Path.GetDirectoryName(updaterExePath),
             UseShellExecute = true
         });

@@ -367,9 +367,7 @@ public sealed class UpdaterEngine
         }
         var nestedRelease = Directory.EnumerateFiles(releaseRoot, "release-manifest.json", SearchOption.AllDirectories).FirstOrDefault();
         if (nestedRelease != null) return nestedRelease;
-        var nested = Directory.EnumerateFiles(releaseRoot, "update-manifest.json", SearchOption.AllDirectories).FirstOrDefault();
-        if (nested != null) return nested;
-        return null;
+        return Directory.EnumerateFiles(releaseRoot, "update-manifest.json", SearchOption.AllDirectories).FirstOrDefault();
     }
 
     private void ApplyDeletes(UpdateManifest manifest)

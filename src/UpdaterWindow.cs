@@ -118,8 +118,7 @@ public sealed class UpdaterWindow : Form
 
     private void ApplyModeText()
     {
-        var state = UpdaterWindowViewState.Initial(IsRepairMode, _initialRequest?.TargetVersion ?? "");
-        ApplyViewState(state);
+        ApplyViewState(UpdaterWindowViewState.Initial(IsRepairMode, _initialRequest?.TargetVersion ?? ""));
     }
 
     private async Task RunAsync()
