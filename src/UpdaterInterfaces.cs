@@ -3,8 +3,8 @@ namespace NeoMate.Updater;
 public interface IProcessTerminator
 {
     /// <summary>
-    /// Waits up to the timeout for the process with the given id to exit; the method name says it
-    /// is killed if still running after that.
+    /// Waits up to the timeout for the process with the given id to exit, and kills it if it is
+    /// still running after that.
     /// </summary>
     Task WaitForExitOrKillAsync(int pid, TimeSpan timeout);
     /// <summary>
